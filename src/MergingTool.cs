@@ -174,6 +174,8 @@ namespace Dashboard {
                     // the context is left as it is.
                     patientData.GlucoseDataArray.GlucoseData = sourceGlucoseDatas.AsReadOnly();
 
+                    patientSourceData.MeterDataCollection.MeterData.ForEach(data => data.DeviceId = patientContext.LastDeviceId);
+                    patientSourceData.EventDataCollection.EventData.ForEach(data => data.DeviceId = patientContext.LastDeviceId);
                     patientData.MeterDataCollection.MeterData = patientSourceData.MeterDataCollection.MeterData.Where(data => data.InternalTime < lastTime).ToList();
                     patientData.EventDataCollection.EventData = patientSourceData.EventDataCollection.EventData.Where(data => data.InternalTime < lastTime).ToList();
 
@@ -183,7 +185,7 @@ namespace Dashboard {
                 }
             }
 
-            Log.Info("At: " + (DateTime.Now - new DateTime(timestamp)).Seconds);
+            Log.Info("At: " + (DateTime.Now - new DateTime(timestamp)).TotalSeconds);
         }
 
         #endregion
@@ -215,7 +217,7 @@ namespace Dashboard {
             var id = "{" + newId + "}";
 
             string deviceId = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
-            string serialNumber = "SM" + new Random().Next(100000, 999999);
+            string serialNumber = "SM" + random.Next(100000, 999999);
 
             patientContext.Id = id;
             patientContext.CacheId = Guid.NewGuid().ToString().ToUpper();
@@ -279,7 +281,7 @@ namespace Dashboard {
             var id = "{" + newId + "}";
 
             string deviceId = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
-            string serialNumber = "SM" + new Random().Next(100000, 999999);
+            string serialNumber = "SM" + random.Next(100000, 999999);
 
             patientContext.Id = id;
             patientContext.CacheId = Guid.NewGuid().ToString().ToUpper();

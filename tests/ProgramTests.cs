@@ -92,7 +92,8 @@ namespace Dashboard.Tests {
                 // The reading at the cutoff is kept; the meter record at the cutoff is not.
                 Assert.Equal(6, Records(data, "GlucoseData").Count);
                 Assert.Equal(2, Records(data, "MeterData").Count);
-                Assert.All(Records(data, "GlucoseData"), record => Assert.Equal(context.GetAttribute("LastDeviceId"), record.GetAttribute("DeviceId")));
+                // Every copied record is on the test device, not the source's.
+                Assert.All(new[] { "GlucoseData", "MeterData", "EventData" }.SelectMany(name => Records(data, name)), record => Assert.Equal(context.GetAttribute("LastDeviceId"), record.GetAttribute("DeviceId")));
             }
             AssertStoredUnchanged();
         }

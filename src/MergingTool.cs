@@ -68,7 +68,7 @@ namespace Dashboard {
         public static void GenerateTestFiles(int number, TimeSpan gap) {
             List<PatientFile> patientFiles = DexcomUtils.GetPatientFiles();
             int counter = 0;
-            patientFiles.RemoveAll(new Predicate<PatientFile>((PatientFile file) => file.Id.StartsWith("{AAAA")));
+            patientFiles.RemoveAll(file => file.Id.StartsWith("{AAAA"));
 
             try {
                 // Runs repeated passes over the sources, so number can be larger than the count of
@@ -96,7 +96,7 @@ namespace Dashboard {
         public static void GenerateActualTestFiles(int number, TimeSpan gap) {
             List<PatientFile> patientFiles = DexcomUtils.GetPatientFiles();
             int counter = 0;
-            patientFiles.RemoveAll(new Predicate<PatientFile>((PatientFile file) => file.Id.StartsWith("{AAAA")));
+            patientFiles.RemoveAll(file => file.Id.StartsWith("{AAAA"));
 
             try {
                 while (counter < number && patientFiles.Count > 0) {
@@ -194,7 +194,7 @@ namespace Dashboard {
 
         private static List<PatientFile> GetTestPatientFiles() {
             var patientFiles = DexcomUtils.GetPatientFiles();
-            patientFiles.RemoveAll(new Predicate<PatientFile>((PatientFile file) => !file.Id.StartsWith("{AAAA")));
+            patientFiles.RemoveAll(file => !file.Id.StartsWith("{AAAA"));
             return patientFiles;
         }
 

@@ -213,7 +213,7 @@ namespace Dashboard {
             
             var newId = Guid.NewGuid().ToString().ToUpper();
             // Keeps the 36-character GUID length.
-            newId = Prefix + newId.Substring(4);
+            newId = Prefix + newId.Substring(Prefix.Length);
             var id = "{" + newId + "}";
 
             string deviceId = "{" + Guid.NewGuid().ToString().ToUpper() + "}";
@@ -277,7 +277,7 @@ namespace Dashboard {
             var originalId = patientContext.Id;
 
             var newId = Guid.NewGuid().ToString().ToUpper();
-            newId = Prefix + newId.Substring(4);
+            newId = Prefix + newId.Substring(Prefix.Length);
             var id = "{" + newId + "}";
 
             string deviceId = "{" + Guid.NewGuid().ToString().ToUpper() + "}";

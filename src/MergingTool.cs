@@ -258,9 +258,7 @@ namespace Dashboard {
             });
             patientData.EventDataCollection.EventData = patientData.EventDataCollection.EventData.Where(data => time - data.InternalTime > gap).ToList();
 
-            var testPair = new TestPair(id, patientContext, patientData);
-
-            return testPair;
+            return new TestPair(id, patientContext, patientData);
         }
 
         /// <summary>
@@ -331,7 +329,7 @@ namespace Dashboard {
                 // Example: a reading of 40 lowered by 50 gives -10, which becomes 31. A reading of
                 // 50 becomes 0 and stays 0.
                 if (data.Value < 0) {
-                    data.Value = (short)31;
+                    data.Value = 31;
                 }
 
                 newGlucoseDatas.Add(data);
@@ -339,9 +337,7 @@ namespace Dashboard {
 
             patientData.GlucoseDataArray.GlucoseData = newGlucoseDatas.AsReadOnly();
 
-            var testPair = new TestPair(id, patientContext, patientData);
-
-            return testPair;
+            return new TestPair(id, patientContext, patientData);
         }
 
         #endregion

@@ -39,8 +39,8 @@ namespace Dashboard {
             }
 
             /// <summary>
-            /// UsedImplicitly keeps the unused-member warning quiet, because no shown code reads
-            /// this property.
+            /// UsedImplicitly keeps the unused-member warning quiet, because no code in this
+            /// project reads this property.
             /// </summary>
             private string PatientId { [UsedImplicitly] get; set; }
 
